@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Obrevik
@@ -34,9 +35,7 @@ namespace Obrevik
 		private void ParseHeader(string headerStr, string rowStr)
 		{
 			_fieldSeparator = ChooseSeparator(headerStr);
-			// This pattern is written with slash delimiters, which .NET takes as literal
-			// characters, so it does not strip surrounding whitespace.
-			const string whitespaceRegex = "/^\\s+|\\s+$/g";
+			const string whitespaceRegex = "^\\s+|\\s+$";
 			var header = SplitRow(headerStr);
 			var row = SplitRow(rowStr);
 			for (var i = 0; i < header.Length; i++)
@@ -240,7 +239,7 @@ namespace Obrevik
 			double result;
 			// A comma decimal mark is turned into '.'. Empty or unparsable cells become NaN, which
 			// the compressor encodes with a reserved value.
-			if (!double.TryParse(fact, out result) || fact == "")
+			if (!double.TryParse(fact, NumberStyles.Float, CultureInfo.InvariantCulture, out result) || fact == "")
 			{
 				return double.NaN;
 			}
@@ -445,6 +444,24 @@ namespace Obrevik
 			members = new List<string>();
 			levels = new List<string>();
 		}
+	}
+
+	enum ColumnType
+	{
+		FACT,
+		STRING,
+		LEVELS,
+		SIMPLE_DATE_OF_3,
+		HIERARCHICAL_DATE_OF_3,
+		HIERARCHICAL_DATE_OF_4
+	}
+
+	enum DateType
+	{
+		NONE,
+		YEAR,
+		MONTH,
+		DAY
 	}
 
 	class Labels

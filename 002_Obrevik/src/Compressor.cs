@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using MiscUtil.IO;
 
@@ -79,9 +80,8 @@ namespace Obrevik
 
 		private void AnalyzeFact(int rowIdx, int colIdx, double value)
 		{
-			// This split relies on the current culture writing '.' as the decimal mark. A value
-			// such as 1E-05 also has no '.' part, so no fraction is recorded for it.
-			var valueStr = value.ToString();
+			// Plain fixed-point digits with '.' as the decimal mark, so 1E-05 keeps its fraction.
+			var valueStr = value.ToString("0.###################", CultureInfo.InvariantCulture);
 			var fact = valueStr.Split('.');
 			int intPart;
 			int.TryParse(fact[0], out intPart);
@@ -133,7 +133,11 @@ namespace Obrevik
 		private void CheckFractionLength(int colIdx, string value)
 		{
 			if (_headerProps[colIdx].fractLength == 0 || value.Length > _headerProps[colIdx].fractLength)
+			{
+				// Rescales the max found so far to the new length, so it keeps the common scale.
+				_headerProps[colIdx].fractMax *= (int) Math.Pow(10, value.Length - _headerProps[colIdx].fractLength);
 				_headerProps[colIdx].fractLength = value.Length;
+			}
 		}
 
 		private void CheckFractionMax(int colIdx, string value)
