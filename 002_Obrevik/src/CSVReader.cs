@@ -41,7 +41,7 @@ namespace Obrevik
 			for (var i = 0; i < header.Length; i++)
 			{
 				var column = System.Text.RegularExpressions.Regex.Replace(header[i], whitespaceRegex, "");
-				ParseHeaderColumn(column, row[i]);
+				ParseHeaderColumn(column, i < row.Length ? row[i] : "");
 			}
 		}
 
@@ -316,11 +316,11 @@ namespace Obrevik
 		{
 			var lastIdx = 0;
 			var key = "";
-			// Reads levels.Count+1 consecutive fields, starting from the parent field. The row
-			// must contain all of them.
+			// Reads levels.Count+1 consecutive fields, starting from the parent field. A missing
+			// field counts as empty, as in ParseDataRow.
 			for (int i = valueIdx, count = valueIdx + _result.header[colIdx].levels.Count + 1; i < count; i++)
 			{
-				key = values[i] + "~" + (lastIdx - 1);
+				key = (i < values.Length ? values[i] : "") + "~" + (lastIdx - 1);
 				if (_members[colIdx].ContainsKey(key))
 				{
 					lastIdx = _members[colIdx][key];
@@ -364,7 +364,7 @@ namespace Obrevik
 
 		private string[] SplitRow(string rowStr)
 		{
-			if (rowStr == null) return new string[] { };
+			if (string.IsNullOrEmpty(rowStr)) return new string[] { };
 			var column = "";
 			var enclosure = false;
 			var escape = false;

@@ -58,7 +58,7 @@ namespace Obrevik
 		/// Gives the number of bits needed for the integer part of a value. For example, 5 gives
 		/// floor(log2 5)+1 = 3 and 8 gives 4. Zero still takes one bit.
 		/// </summary>
-		private int BitLength(float value)
+		private int BitLength(double value)
 		{
 			return value == 0 ? 1 : (int) Math.Floor(Math.Log(Math.Abs(value))/Math.Log(2)) + 1;
 		}
@@ -99,15 +99,15 @@ namespace Obrevik
 			}
 		}
 
-		private void CheckMin(int colIdx, float value)
+		private void CheckMin(int colIdx, double value)
 		{
-			if (float.IsNaN(_headerProps[colIdx].min) || value < _headerProps[colIdx].min)
+			if (double.IsNaN(_headerProps[colIdx].min) || value < _headerProps[colIdx].min)
 				_headerProps[colIdx].min = value;
 		}
 
-		private void CheckMax(int colIdx, float value)
+		private void CheckMax(int colIdx, double value)
 		{
-			if (float.IsNaN(_headerProps[colIdx].max) || value > _headerProps[colIdx].max)
+			if (double.IsNaN(_headerProps[colIdx].max) || value > _headerProps[colIdx].max)
 				_headerProps[colIdx].max = value;
 		}
 
@@ -349,8 +349,8 @@ namespace Obrevik
 	/// </summary>
 	class ColumnProperties
 	{
-		public float min = float.PositiveInfinity;
-		public float max = float.NegativeInfinity;
+		public double min = double.PositiveInfinity;
+		public double max = double.NegativeInfinity;
 		public int capacity;
 		public bool isNaN = false;
 		public bool isNeg = false;

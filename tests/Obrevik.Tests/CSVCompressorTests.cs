@@ -91,6 +91,11 @@ namespace Obrevik.Tests
 			(header, bits) = Unpack(CSVCompressor.Compress("Name,Rate\na,0.00001\nb,0.5\n"));
 			Assert.Equal("Name|Name|1|a|b\nMeasures|Rate|0|0|1||F[5/16]\n", header);
 			Assert.Equal(new[] { 1, 1, 0, 2, 50000, 0 }, Values(bits, 2, 16, 1, 2, 16, 1));
+
+			// An integer part beyond a float's precision keeps its exact min.
+			(header, bits) = Unpack(CSVCompressor.Compress("Name,Pop\na,16777219\n"));
+			Assert.Equal("Name|Name|1|a\nMeasures|Pop|0|16777219|1|\n", header);
+			Assert.Equal(new[] { 1, 0 }, Values(bits, 1, 1));
 		}
 
 		[Fact]
