@@ -2,7 +2,7 @@
 # Checks the demo page in Mono's ASP.NET host: serves it, requests /Default.aspx and reads the file
 # that the page writes, then stops both servers.
 set -euo pipefail
-demo="$(cd "$(dirname "$0")/../001_CompressorDemo" && pwd)"
+demo="$(cd "$(dirname "$0")/../CompressorDemo" && pwd)"
 rm -f "$demo/D:\\data.ocsv" "$demo/fastcgi.pid" "$demo/nginx.pid"
 trap 'kill $(cat "$demo/fastcgi.pid" "$demo/nginx.pid" 2>/dev/null) 2>/dev/null' EXIT
 bash "$demo/serve.sh" > /dev/null

@@ -1,5 +1,5 @@
 // Stand-in for the MiscUtil library, which NuGet does not serve: only the members that
-// 002_Obrevik/src/Compressor.cs calls, writing integers in big-endian order.
+// Obrevik/src/Compressor.cs calls, writing integers in big-endian order.
 using System.IO;
 
 namespace MiscUtil.Conversion
