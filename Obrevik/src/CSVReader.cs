@@ -110,12 +110,12 @@ namespace Obrevik
 		private void AddColumnLevels(string caption)
 		{
 			var parts = caption.Split(':');
-			var hierarchyIdx = GetHierarhcyIndex(parts[0]);
+			var hierarchyIdx = GetHierarchyIndex(parts[0]);
 			_result.header[hierarchyIdx].type = ColumnType.LEVELS;
 			_result.header[hierarchyIdx].levels.Add(parts.Last());
 		}
 
-		private int GetHierarhcyIndex(string caption)
+		private int GetHierarchyIndex(string caption)
 		{
 			for (var i = 0; i < _result.header.Count; i++)
 			{
