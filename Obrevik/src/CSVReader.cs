@@ -253,7 +253,7 @@ namespace Obrevik
 			if (DateTime.TryParse(value, out date))
 			{
 				var year = date.Year;
-				var quater = Labels.QUARTER_LABELS[(int) Math.Floor((date.Month - 1)/(double)3)];
+				var quarter = Labels.QUARTER_LABELS[(int) Math.Floor((date.Month - 1)/(double)3)];
 				var month = Labels.MONTHS_LABELS[date.Month - 1];
 				var day = date.Day;
 				// Each key holds its parent's index minus one after '~'. This makes equal labels
@@ -261,7 +261,7 @@ namespace Obrevik
 				// "~-1".
 				var key = year + "~" + (idx - 1);
 				idx = AddMember(key, colIdx);
-				key = quater + "~" + (idx - 1);
+				key = quarter + "~" + (idx - 1);
 				idx = AddMember(key, colIdx);
 				key = month + "~" + (idx - 1);
 				idx = AddMember(key, colIdx);
