@@ -297,8 +297,7 @@ namespace Obrevik
 			{
 				if (_result.header[colIdx].dateType == DateType.YEAR)
 				{
-					var year = date.Year;
-					value = year.ToString();
+					value = date.Year.ToString();
 				}
 				else if (_result.header[colIdx].dateType == DateType.MONTH)
 				{
